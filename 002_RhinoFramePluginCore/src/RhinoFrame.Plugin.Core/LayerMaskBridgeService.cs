@@ -80,3 +80,21 @@ public static class LayerMaskBridgeService
         }
     }
 }
+
+/// <summary>
+/// RhinoCommon operations the layer mask capture needs, implemented by the Rhino plug-in.
+/// </summary>
+public interface ILayerMaskCaptureAdapter
+{
+    /// <summary>Whether the active document has a layer with this GUID that is not deleted.</summary>
+    bool LayerExists(string layerId);
+
+    /// <summary>Visibility of every layer, keyed by layer GUID.</summary>
+    IReadOnlyDictionary<string, bool> CaptureVisibilityState();
+
+    /// <summary>Puts back the visibility captured by <see cref="CaptureVisibilityState"/>.</summary>
+    void RestoreVisibilityState(IReadOnlyDictionary<string, bool> state);
+
+    /// <summary>Captures the active viewport with only the given layer visible.</summary>
+    Task<LayerMaskCaptureResult> CaptureLayerMaskAsync(string layerId, CancellationToken cancellationToken);
+}

@@ -45,6 +45,15 @@ namespace RhinoFrame.Plugin.Core
         string DataUrl
     );
 
+    public enum PanelStartupStatus
+    {
+        NotStarted,
+        Opening,
+        Ready,
+        Failed,
+        Unresponsive
+    }
+
     public sealed class PanelStartupState
     {
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);

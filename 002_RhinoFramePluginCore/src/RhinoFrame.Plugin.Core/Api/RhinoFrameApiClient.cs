@@ -6,10 +6,13 @@ namespace RhinoFrame.Plugin.Core;
 public sealed class RhinoFrameApiClient
 {
     private readonly HttpClient _httpClient;
+    private readonly RhinoFrameApiOptions _options;
 
-    public RhinoFrameApiClient(HttpClient httpClient)
+    public RhinoFrameApiClient(HttpClient httpClient, RhinoFrameApiOptions options)
     {
         _httpClient = httpClient;
+        _options = options;
+        _httpClient.BaseAddress = options.BaseAddress;
     }
 
     public async Task<ProvidersResponse> GetProvidersAsync(CancellationToken cancellationToken = default)
@@ -18,17 +21,17 @@ public sealed class RhinoFrameApiClient
                ?? new ProvidersResponse(Array.Empty<ProviderDescriptor>());
     }
 
-    public async Task<CreateUploadResponse> CreateUploadAsync(string token, string contentType, long contentLength, CancellationToken cancellationToken = default)
+    public async Task<CreateUploadResponse> CreateUploadAsync(string fileName, string contentType, int byteSize, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "api/uploads")
         {
             Content = JsonContent.Create(
-                new CreateUploadRequest(contentType, contentLength),
+                new CreateUploadRequest("render-input", contentType, fileName, byteSize),
                 RhinoFrameJsonContext.Default.CreateUploadRequest
             )
         };
 
-        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", token);
+        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", _options.AuthToken);
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
@@ -37,9 +40,47 @@ public sealed class RhinoFrameApiClient
                ?? throw new InvalidOperationException("RhinoFrame API returned an empty upload response.");
     }
 
+    public async Task UploadAssetContentAsync(CreateUploadResponse upload, byte[] bytes, string contentType, CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(new HttpMethod(upload.Method), upload.UploadUrl)
+        {
+            Content = new ByteArrayContent(bytes)
+        };
+        request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+    }
+
+    public static CreateRenderJobRequest BuildDirectApiRequest(
+        string provider,
+        string? providerModelId,
+        string prompt,
+        string viewportAssetId,
+        string aspectRatio,
+        string outputSize,
+        string quality,
+        string? lineAssetId,
+        string? depthAssetId,
+        string? materialAssetId,
+        string? styleReferenceAssetId)
+    {
+        return new CreateRenderJobRequest(
+            "direct_api",
+            provider,
+            providerModelId ?? string.Empty,
+            prompt,
+            "none",
+            quality,
+            null,
+            aspectRatio,
+            outputSize,
+            new RenderJobInputBundle(viewportAssetId, lineAssetId, depthAssetId, materialAssetId, styleReferenceAssetId));
+    }
+
     public async Task<CreateRenderJobResponse> CreateRenderJobAsync(
-        string token,
         CreateRenderJobRequest payload,
+        string idempotencyKey,
         CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "api/render-jobs")
@@ -47,7 +88,8 @@ public sealed class RhinoFrameApiClient
             Content = JsonContent.Create(payload, RhinoFrameJsonContext.Default.CreateRenderJobRequest)
         };
 
-        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", token);
+        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", _options.AuthToken);
+        request.Headers.TryAddWithoutValidation("Idempotency-Key", idempotencyKey);
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
@@ -56,10 +98,10 @@ public sealed class RhinoFrameApiClient
                ?? throw new InvalidOperationException("RhinoFrame API returned an empty render job response.");
     }
 
-    public async Task<RenderJobResponse> GetRenderJobAsync(string token, string jobId, CancellationToken cancellationToken = default)
+    public async Task<RenderJobResponse> GetRenderJobAsync(string jobId, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, $"api/render-jobs/{jobId}");
-        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", token);
+        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", _options.AuthToken);
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
@@ -68,10 +110,10 @@ public sealed class RhinoFrameApiClient
                ?? throw new InvalidOperationException("RhinoFrame API returned an empty job status response.");
     }
 
-    public async Task<RenderJobResultResponse> GetRenderJobResultAsync(string token, string jobId, CancellationToken cancellationToken = default)
+    public async Task<RenderJobResultResponse> GetRenderJobResultAsync(string jobId, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, $"api/render-jobs/{jobId}/result");
-        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", token);
+        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", _options.AuthToken);
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
@@ -81,7 +123,6 @@ public sealed class RhinoFrameApiClient
     }
 
     public async Task<LayerMaskResponse> AnalyzeLayerMasksAsync(
-        string token,
         LayerMaskRequest payload,
         CancellationToken cancellationToken = default)
     {
@@ -90,13 +131,20 @@ public sealed class RhinoFrameApiClient
             Content = JsonContent.Create(payload, RhinoFrameJsonContext.Default.LayerMaskRequest)
         };
 
-        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", token);
+        request.Headers.TryAddWithoutValidation("x-rhinoframe-auth", _options.AuthToken);
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
 
         return await response.Content.ReadFromJsonAsync(RhinoFrameJsonContext.Default.LayerMaskResponse, cancellationToken)
                ?? throw new InvalidOperationException("RhinoFrame API returned an empty layer mask response.");
+    }
+
+    public async Task<byte[]> DownloadAsync(string url, CancellationToken cancellationToken = default)
+    {
+        using var response = await _httpClient.GetAsync(url, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        return await response.Content.ReadAsByteArrayAsync(cancellationToken);
     }
 
     private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)

@@ -40,3 +40,24 @@ public sealed record CreateRenderJobResponse(
     string ProviderModelId,
     int EstimatedCredits,
     decimal EstimatedProviderCostUsd);
+
+public sealed record ProvidersResponse(IReadOnlyList<ProviderDescriptor> Providers);
+
+public sealed record ProviderDescriptor(
+    string Id,
+    string Label,
+    bool Enabled,
+    string? DefaultModelId,
+    ProviderCapabilities Capabilities,
+    IReadOnlyList<ProviderModelDescriptor> Models);
+
+public sealed record ProviderCapabilities(
+    bool ImageToImage,
+    int? MaxInputImages,
+    bool DepthControl);
+
+public sealed record ProviderModelDescriptor(
+    string Id,
+    string Label,
+    bool Enabled,
+    decimal EstimatedCostUsd);

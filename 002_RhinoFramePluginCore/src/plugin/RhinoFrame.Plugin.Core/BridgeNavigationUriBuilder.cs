@@ -59,3 +59,15 @@ public static class BridgeNavigationUriBuilder
             (bridgeTransport is null ? string.Empty : "&bridgeTransport=" + bridgeTransport);
     }
 }
+
+/// <summary>
+/// How the web app inside Rhino reaches the local bridge.
+/// </summary>
+public enum RhinoBridgeTransport
+{
+    /// <summary>Plain HTTP requests to the loopback bridge.</summary>
+    Http,
+
+    /// <summary>Requests relayed through the Eto WebView's native messages.</summary>
+    Eto,
+}
