@@ -148,7 +148,7 @@ public sealed class RhinoFrameLocalBridge : IDisposable
                     return;
                 }
 
-                OpenExternalBrowser(BrowserUrlWithBridgeFragment(request.Url));
+                OpenExternalBrowser(BridgeNavigationUriBuilder.BuildBrowserUri(new Uri(request.Url), Port, Token).AbsoluteUri);
                 await WriteJsonAsync(context.Response, 200, new { opened = true }, cancellationToken);
                 return;
             }

@@ -269,3 +269,35 @@ public sealed class RhinoFrameApiClientTests
         Assert.Equal("Provider is disabled.", error.Message);
     }
 }
+
+public sealed class LayerMaskBridgeServiceTests
+{
+    private sealed class FailingAdapter : ILayerMaskCaptureAdapter
+    {
+        public List<string> Calls { get; } = [];
+
+        public bool LayerExists(string layerId) => true;
+
+        public IReadOnlyDictionary<string, bool> CaptureVisibilityState()
+        {
+            Calls.Add("state");
+            return new Dictionary<string, bool>();
+        }
+
+        public void RestoreVisibilityState(IReadOnlyDictionary<string, bool> state) => Calls.Add("restore");
+
+        public Task<LayerMaskCaptureResult> CaptureLayerMaskAsync(string layerId, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("No active Rhino viewport to capture.");
+    }
+
+    [Fact]
+    public async Task VisibilityIsRestoredAfterAFailedCapture()
+    {
+        var adapter = new FailingAdapter();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            LayerMaskBridgeService.CaptureAsync(new LayerMaskRequest([" " + Guid.NewGuid() + " "]), adapter));
+
+        Assert.Equal(["state", "restore"], adapter.Calls);
+    }
+}

@@ -30,7 +30,12 @@ public sealed class RhinoFrameWebPanel : Panel
     {
         Uri webAppUri = ResolveWebAppUri();
         _bridge = RhinoFrameLocalBridge.Start(webAppUri.GetLeftPart(UriPartial.Authority));
-        _webView.Url = BuildWebAppUri(webAppUri, _bridge);
+        _webView.Url = Core.BridgeNavigationUriBuilder.BuildRhinoUri(
+            webAppUri,
+            _bridge.Port,
+            _bridge.Token,
+            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? Core.RhinoBridgeTransport.Eto : Core.RhinoBridgeTransport.Http,
+            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         _webViewHost.Content = _webView;
         Content = _webViewHost;
         _webView.DocumentLoaded += OnWebViewDocumentLoaded;

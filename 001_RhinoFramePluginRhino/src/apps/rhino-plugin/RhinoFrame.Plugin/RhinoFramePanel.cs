@@ -166,7 +166,7 @@ public sealed class RhinoFramePanel : Panel
     {
         try
         {
-            _providers = await _apiClient.GetProvidersAsync();
+            _providers = (await _apiClient.GetProvidersAsync()).Providers;
             _provider.DataStore = _providers.Select(item => item.Label).ToList();
             var selectedProvider = ProviderCatalog.FirstImageToImageProvider(_providers);
             _provider.SelectedIndex = selectedProvider is null ? -1 : _providers.ToList().IndexOf(selectedProvider);
