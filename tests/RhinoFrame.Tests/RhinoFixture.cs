@@ -5,6 +5,7 @@ using Eto.Forms;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
+using RhinoFrame.Api.StandIn;
 using RhinoFrame.Plugin;
 
 namespace RhinoFrame.Tests;
@@ -14,7 +15,7 @@ public sealed class RhinoCollection : ICollectionFixture<RhinoFixture>;
 
 /// <summary>
 /// Rhino as the stand-in application starts it: the sample document (copied to a temporary folder, where saves and
-/// history land), the plug-in loaded, commands run as typed.
+/// history land), the plug-in loaded, commands run as typed, and the RhinoFrame API stand-in on a free port.
 /// </summary>
 public sealed class RhinoFixture : IDisposable
 {
@@ -22,6 +23,14 @@ public sealed class RhinoFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
         Environment.SetEnvironmentVariable("RHINOFRAME_WEB_URL", "http://localhost:5173/studio");
+        Environment.CurrentDirectory = Folder;
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Api = RhinoFrameApiStandIn.Start(port, "test-token");
+        Environment.SetEnvironmentVariable("RHINOFRAME_API_URL", Api.BaseUrl);
+        Environment.SetEnvironmentVariable("RHINOFRAME_API_TOKEN", "test-token");
         var description = Path.Combine(Folder, "sample-document.json");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "sample-document.json"), description);
         Doc = RhinoDoc.Open(description, out _);
@@ -30,6 +39,9 @@ public sealed class RhinoFixture : IDisposable
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("rf-rhino-").FullName;
     public RhinoDoc Doc { get; }
+    public RhinoFrameApiStandIn Api { get; }
+
+    public static void Ui(Action action) => Application.Instance.Invoke(action);
 
     public T Run<T>(string command) where T : Panel
     {
@@ -82,6 +94,7 @@ public sealed class RhinoFixture : IDisposable
     public void Dispose()
     {
         RhinoApp.Exit();
+        Api.Dispose();
         Directory.Delete(Folder, recursive: true);
     }
 }
