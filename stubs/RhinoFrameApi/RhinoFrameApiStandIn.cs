@@ -14,6 +14,7 @@ public sealed class RhinoFrameApiStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly byte[] _providersJson = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "providers.json"));
+    private readonly IReadOnlyList<ProviderDescriptor> _providers;
     private readonly ConcurrentDictionary<string, Asset> _assets = new();
     private readonly ConcurrentDictionary<string, Job> _jobs = new();
 
@@ -21,6 +22,7 @@ public sealed class RhinoFrameApiStandIn : IDisposable
     {
         BaseUrl = $"http://127.0.0.1:{port}/";
         Token = token;
+        _providers = JsonSerializer.Deserialize<ProvidersResponse>(_providersJson)!.Providers;
         _listener.Prefixes.Add(BaseUrl);
         _listener.Start();
         _ = Task.Run(ListenAsync);
@@ -119,8 +121,7 @@ public sealed class RhinoFrameApiStandIn : IDisposable
 
     private (int, byte[], string) CreateRenderJob(CreateRenderJobRequest job)
     {
-        var provider = JsonSerializer.Deserialize<ProvidersResponse>(_providersJson)!.Providers
-            .FirstOrDefault(item => item.Id == job.Provider && item.Enabled);
+        var provider = _providers.FirstOrDefault(item => item.Id == job.Provider && item.Enabled);
         if (provider is null)
         {
             return Message(400, "Unknown or disabled provider: " + job.Provider);

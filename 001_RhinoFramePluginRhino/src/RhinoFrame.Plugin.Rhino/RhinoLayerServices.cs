@@ -48,9 +48,10 @@ public static class RhinoLayerMaskCaptureService
 
         public Task<LayerMaskCaptureResult> CaptureLayerMaskAsync(string layerId, CancellationToken cancellationToken)
         {
+            var maskLayerId = Guid.Parse(layerId);
             foreach (var layer in doc.Layers)
             {
-                SetVisible(layer, layer.Id == Guid.Parse(layerId));
+                SetVisible(layer, layer.Id == maskLayerId);
             }
 
             doc.Views.Redraw();
