@@ -810,9 +810,9 @@ public sealed class RhinoFramePanel : Panel
     private void SyncContextImageSlots(ProviderDescriptor provider)
     {
         _contextImages.Items.Clear();
+        ClearContextSelections();
         if (!SupportsContextImageSlots(provider))
         {
-            ClearContextSelections();
             _contextImagesLabel.Visible = false;
             _contextImages.Visible = false;
             return;
