@@ -49,9 +49,17 @@ public static class RhinoLayerMaskCaptureService
         public Task<LayerMaskCaptureResult> CaptureLayerMaskAsync(string layerId, CancellationToken cancellationToken)
         {
             var maskLayerId = Guid.Parse(layerId);
+            // Rhino draws a layer only while its parent layers are on, so they stay on with it.
+            var shownLayerIds = new HashSet<Guid>();
+            var shown = doc.Layers.FindId(maskLayerId);
+            while (shown is not null && shownLayerIds.Add(shown.Id))
+            {
+                shown = doc.Layers.FindId(shown.ParentLayerId);
+            }
+
             foreach (var layer in doc.Layers)
             {
-                SetVisible(layer, layer.Id == maskLayerId);
+                SetVisible(layer, shownLayerIds.Contains(layer.Id));
             }
 
             doc.Views.Redraw();

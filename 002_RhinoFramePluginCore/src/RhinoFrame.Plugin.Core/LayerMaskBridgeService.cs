@@ -95,6 +95,6 @@ public interface ILayerMaskCaptureAdapter
     /// <summary>Puts back the visibility captured by <see cref="CaptureVisibilityState"/>.</summary>
     void RestoreVisibilityState(IReadOnlyDictionary<string, bool> state);
 
-    /// <summary>Captures the active viewport with only the given layer visible.</summary>
+    /// <summary>Captures the active viewport with only the given layer, and the parent layers it is drawn under, visible.</summary>
     Task<LayerMaskCaptureResult> CaptureLayerMaskAsync(string layerId, CancellationToken cancellationToken);
 }
