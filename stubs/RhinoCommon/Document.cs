@@ -18,7 +18,7 @@ namespace Rhino.Display
 
         public RhinoViewport ActiveViewport { get; }
 
-        public Eto.Drawing.Bitmap CaptureToBitmap(System.Drawing.Size size) => new(size.Width, size.Height);
+        public System.Drawing.Bitmap CaptureToBitmap(System.Drawing.Size size) => new(size.Width, size.Height);
     }
 }
 

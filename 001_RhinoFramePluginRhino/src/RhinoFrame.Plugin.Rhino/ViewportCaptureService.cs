@@ -13,7 +13,7 @@ public static class ViewportCaptureService
         var size = view.ActiveViewport.Size;
         using var bitmap = view.CaptureToBitmap(new System.Drawing.Size(size.Width * scale, size.Height * scale));
         using var stream = new MemoryStream();
-        bitmap.Save(stream, Eto.Drawing.ImageFormat.Png);
+        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
         return new ViewportCaptureResult(bitmap.Width, bitmap.Height, stream.ToArray());
     }
 }
