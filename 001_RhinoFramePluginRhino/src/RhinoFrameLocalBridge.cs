@@ -21,7 +21,17 @@ public sealed class RhinoFrameLocalBridge : IDisposable
         Token = Guid.NewGuid().ToString("N");
         _allowedOrigins = AllowedOriginsFor(allowedOrigin);
         _listener.Prefixes.Add(BaseUrl);
-        _listener.Start();
+        try
+        {
+            _listener.Start();
+        }
+        catch
+        {
+            _listener.Close();
+            _disposeToken.Dispose();
+            throw;
+        }
+
         _listenTask = Task.Run(() => ListenAsync(_disposeToken.Token));
     }
 

@@ -122,7 +122,7 @@ public sealed class LegacyPanelTests
             Assert.Equal(status, await Click(Button("Check Result"), "Completed"));
         }
 
-        Assert.Equal(5, History.Items.Count);
+        Assert.Single(History.Items);
     }
 
     [Fact]

@@ -461,8 +461,15 @@ public sealed class RhinoFramePanel : Panel
             return;
         }
 
-        System.IO.File.WriteAllBytes(dialog.FileName, imageBytes);
-        _status.Text = "Saved render to " + dialog.FileName + ".";
+        try
+        {
+            System.IO.File.WriteAllBytes(dialog.FileName, imageBytes);
+            _status.Text = "Saved render to " + dialog.FileName + ".";
+        }
+        catch (Exception ex)
+        {
+            _status.Text = "Save failed: " + ex.Message;
+        }
     }
 
     private static void SetImage(ImageView imageView, byte[] imageBytes)
@@ -746,6 +753,7 @@ public sealed class RhinoFramePanel : Panel
 
     private void AddHistoryItem(RenderHistoryItem item)
     {
+        _renderHistory.RemoveAll(existing => existing.JobId == item.JobId);
         _renderHistory.Insert(0, item);
         while (_renderHistory.Count > 5)
         {
@@ -757,6 +765,11 @@ public sealed class RhinoFramePanel : Panel
 
     private void RefreshHistory()
     {
+        foreach (var thumbnail in _history.Children.OfType<ImageView>())
+        {
+            thumbnail.Image?.Dispose();
+        }
+
         _history.Items.Clear();
         _historyLabel.Visible = _renderHistory.Count > 0;
         _history.Visible = _renderHistory.Count > 0;
@@ -877,13 +890,20 @@ public sealed class RhinoFramePanel : Panel
                 return;
             }
 
-            var selection = new ContextImageSelection(
-                System.IO.File.ReadAllBytes(path),
-                System.IO.Path.GetFileName(path),
-                ContentTypeForFileName(path));
-            setSelection(selection);
-            status.Text = $"{selection.FileName} ({selection.Bytes.Length / 1024:N0} KB)";
-            clear.Enabled = true;
+            try
+            {
+                var selection = new ContextImageSelection(
+                    System.IO.File.ReadAllBytes(path),
+                    System.IO.Path.GetFileName(path),
+                    ContentTypeForFileName(path));
+                setSelection(selection);
+                status.Text = $"{selection.FileName} ({selection.Bytes.Length / 1024:N0} KB)";
+                clear.Enabled = true;
+            }
+            catch (Exception ex)
+            {
+                _status.Text = "Attach failed: " + ex.Message;
+            }
         };
         clear.Click += (_, _) =>
         {
