@@ -233,21 +233,6 @@ public sealed class RhinoFrameWebPanel : Panel
         int Status,
         string? Body,
         string? Error);
-
-    private static Uri BuildWebAppUri(Uri webAppUri, RhinoFrameLocalBridge bridge)
-    {
-        string platformOptions = RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
-            ? "&bridgeTransport=eto"
-            : string.Empty;
-        UriBuilder builder = new(webAppUri)
-        {
-            Fragment = $"bridgePort={bridge.Port}&bridgeToken={Uri.EscapeDataString(bridge.Token)}{platformOptions}"
-        };
-        string query = builder.Query;
-        string prefix = string.IsNullOrEmpty(query) ? string.Empty : query.TrimStart('?') + "&";
-        builder.Query = $"{prefix}rfShell={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
-        return builder.Uri;
-    }
 }
 
 public sealed class RhinoFrameCommand : Command

@@ -344,21 +344,6 @@ public sealed class RhinoFrameLocalBridge : IDisposable
         return string.Equals(request.Headers["X-RhinoFrame-Bridge-Token"], Token, StringComparison.Ordinal);
     }
 
-    private string BrowserUrlWithBridgeFragment(string rawUrl)
-    {
-        if (!Uri.TryCreate(rawUrl, UriKind.Absolute, out var uri) ||
-            (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-        {
-            throw new InvalidOperationException("Open browser URL must be an absolute http or https URL.");
-        }
-
-        var builder = new UriBuilder(uri)
-        {
-            Fragment = $"bridgePort={Port}&bridgeToken={Uri.EscapeDataString(Token)}"
-        };
-        return builder.Uri.ToString();
-    }
-
     private static void OpenExternalBrowser(string url)
     {
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
