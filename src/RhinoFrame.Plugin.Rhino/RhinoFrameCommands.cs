@@ -1,14 +1,9 @@
-using System.Net.Sockets;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using Eto.Forms;
 using Rhino;
-using Rhino.Collections;
 using Rhino.Commands;
-using Rhino.Geometry;
-using Rhino.Input.Custom;
 using Rhino.UI;
 
 namespace RhinoFrame.Plugin;

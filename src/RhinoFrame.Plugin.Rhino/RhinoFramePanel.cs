@@ -1,10 +1,7 @@
 using Eto.Drawing;
 using Eto.Forms;
 using RhinoFrame.Plugin.Core;
-using Rhino.Display;
-using Rhino.Geometry;
 using System.Runtime.InteropServices;
-using System.Threading;
 
 namespace RhinoFrame.Plugin;
 
