@@ -64,7 +64,7 @@ public sealed class LocalRenderHistoryStore
         return ToItem(metadata, bytes);
     }
 
-    public IReadOnlyList<RenderHistoryItem> List(int limit = 25, string? documentKey = null, string? accountKey = null)
+    public IReadOnlyList<RenderHistoryItem> List(int limit = DefaultMaxItems, string? documentKey = null, string? accountKey = null)
     {
         if (!Directory.Exists(_rootDirectory))
         {
